@@ -1,0 +1,18 @@
+namespace ValvoTo.MenuBar;
+
+/// <summary>One hit-testable run of content in the menu bar: its kind, text, horizontal extent and menu.</summary>
+internal sealed class BarItem
+{
+    public BarItemKind Kind;
+    public string Text = "";
+    public double Left, Width;
+    public string MenuId = "";
+    public bool Bold;
+    /// <summary>
+    /// Right is derived from Left and Width, so it updates whenever either one changes.
+    /// </summary>
+    public double Right => Left + Width;
+}
+
+/// <summary>The kind of content a <see cref="BarItem"/> represents.</summary>
+internal enum BarItemKind { Menu, Lights, Current, Wifi, Search, Bluetooth, Flag, Accessibility, Control }
