@@ -50,7 +50,7 @@ public sealed class BackdropWindow : System.Windows.Window
         base.OnSourceInitialized(e);
         Handle = new WindowInteropHelper(this).Handle;
         // Turns the window into a tool window so it stays out of Alt+Tab and the taskbar.
-        WindowEffects.MakeToolWindow(Handle, click: true, activate: true);
+        WindowEffects.MakeToolWindow(Handle, clickThrough: true, noActivate: true);
         WindowEffects.DisableTransitions(Handle);
         // Soak WM_MOUSEACTIVATE: with NOACTIVATE alone the mouse subsystem still activates the
         // window under the cursor on first contact.

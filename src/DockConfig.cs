@@ -6,6 +6,16 @@ using IoPath = System.IO.Path;
 
 namespace ValvoTo;
 
+public enum DockItemKind { App, Separator, Trash }
+
+/// <summary>Never is the default, so a config without the value keeps the dock shown.</summary>
+public enum DockHideMode { Never, Always }
+
+/// <summary>
+/// AllDisplays is value 0: a config written before DisplayMode existed reads as it.
+/// </summary>
+public enum DockDisplayMode { AllDisplays, Specific, FollowCursor }
+
 /// <summary>
 /// One pinned dock entry as persisted in the JSON settings file.
 /// </summary>
@@ -81,10 +91,10 @@ public sealed class HotCornersConfig
     /// Derived only, so it is never written to or read from the settings JSON.
     /// </summary>
     [JsonIgnore]
-    public bool Any => TopLeft != MissionControl.HotCornerAction.Disabled
-                    || TopRight != MissionControl.HotCornerAction.Disabled
-                    || BottomLeft != MissionControl.HotCornerAction.Disabled
-                    || BottomRight != MissionControl.HotCornerAction.Disabled;
+    public bool Any => TopLeft != MissionControl.HotCornerAction.None
+                    || TopRight != MissionControl.HotCornerAction.None
+                    || BottomLeft != MissionControl.HotCornerAction.None
+                    || BottomRight != MissionControl.HotCornerAction.None;
 
     /// <summary>
     /// Any value other than the first three corners, including an unknown one, maps to BottomRight.

@@ -135,7 +135,7 @@ internal sealed class DockController : IFrameSubscriber, IDisposable
 
         switch (_config.DisplayMode)
         {
-            case DockDisplayMode.All:
+            case DockDisplayMode.AllDisplays:
                 result.AddRange(all);
                 break;
             case DockDisplayMode.Specific:
@@ -536,7 +536,7 @@ internal sealed class DockController : IFrameSubscriber, IDisposable
             return;
         }
 
-        _settings = new SettingsWindow(_config, ApplyConfig);
+        _settings = new SettingsWindow(_config, ApplyConfig, HotkeyStateOf);
         // Clearing the field on close lets the next OpenSettings create a new window rather than
         // activating a closed one.
         _settings.Closed += (_, _) => _settings = null;

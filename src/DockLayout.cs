@@ -17,6 +17,14 @@ public sealed class LayoutResult
     public SlotLayout[] Slots = [];
 }
 
+/// <summary>One tile of the row: its center from the slab's left edge, its length and its scale.</summary>
+public struct SlotLayout
+{
+    public double CenterX;
+    public double Size;
+    public double Scale;
+}
+
 /// <summary>
 /// Computes the magnified Dock row. Slot centers are measured from the slab's left edge, and the
 /// slab is centered on the row's middle.

@@ -195,8 +195,8 @@ public sealed class DockStrip : FrameworkElement
             Config.Spacing,
             Config.Padding,
             slabHeight: SlabHeight,
-            magnificationRange: Config.MagnificationRange,
-            magnificationEnabled: Config.Magnification && MagnifyAmount > 0.001,
+            rangeInSlots: Config.MagnificationRange,
+            magnify: Config.Magnification && MagnifyAmount > 0.001,
             cursorOffsetFromCenter: CursorOffsetFromCenter);
         return _layout;
     }

@@ -7,6 +7,9 @@ using Native = ValvoTo.Interop.Native;
 
 namespace ValvoTo;
 
+/// <summary>What the OS draws behind an overlay's content.</summary>
+internal enum OverlayBackdrop { None, Blur, Acrylic }
+
 /// <summary>
 /// Base for full-screen overlays: owns the hwnd, screen rect, DPI scale and open state they share.
 /// Subclasses own their content and drawing.

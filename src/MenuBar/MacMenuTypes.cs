@@ -13,6 +13,3 @@ internal sealed class BarItem
     /// </summary>
     public double Right => Left + Width;
 }
-
-/// <summary>The kind of content a <see cref="BarItem"/> represents.</summary>
-internal enum BarItemKind { Menu, Lights, Current, Wifi, Search, Bluetooth, Flag, Accessibility, Control }

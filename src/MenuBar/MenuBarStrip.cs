@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
-using ValvoTo.Dock;
 using ValvoTo.Interop;
 
 namespace ValvoTo.MenuBar;
@@ -286,20 +285,20 @@ internal sealed class MenuBarStrip : FrameworkElement
                 MacGlyphs.DrawBattery(dc,
                     new Rect(x, 0, h * 1.28, h),
                     fraction: Status.BatteryPercent / 100.0, charging: Status.Charging, low: Status.BatteryLow,
-                    outline: ink, fill: ink);
+                    stroke: ink, fill: ink);
                 break;
             }
 
             case BarItemKind.Wifi:
                 MacGlyphs.DrawWifi(dc,
                     new Rect(item.Left + StatusPadX, 0, item.Width - StatusPadX * 2, h),
-                    quality: Status.WifiQuality, connected: Status.WifiConnected, on: ink, dim: p.Dim);
+                    quality: Status.WifiQuality, connected: Status.WifiConnected, on: ink, off: p.Dim);
                 break;
 
             case BarItemKind.Volume:
                 MacGlyphs.DrawSpeaker(dc,
                     new Rect(item.Left + StatusPadX, 0, item.Width - StatusPadX * 2, h),
-                    level: Status.Volume, muted: Status.Muted, ink: ink);
+                    level: Status.Volume, muted: Status.Muted, brush: ink);
                 break;
 
             case BarItemKind.ControlCenter:

@@ -96,7 +96,7 @@ public sealed class MenuBarWindow : Window, IFrameSubscriber
 
         // The tool-window style keeps the bar off the taskbar and Alt+Tab. Transitions are then
         // turned off so moves and show/hide happen at once.
-        WindowEffects.MakeToolWindow(_handle, clickThrough: false, transitionsEnabled: true);
+        WindowEffects.MakeToolWindow(_handle, clickThrough: false, noActivate: true);
         WindowEffects.DisableTransitions(_handle);
         HwndSource.FromHwnd(_handle)?.AddHook(WndProc);
 

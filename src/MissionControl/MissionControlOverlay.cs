@@ -46,7 +46,7 @@ internal sealed class MissionControlOverlay : OverlayWindow, IFrameSubscriber
 
     protected override double CornerRadiusDip => 0;
 
-    public MissionControlOverlay(FrameClock frames) : base(scalable: false)
+    public MissionControlOverlay(FrameClock frames) : base(activatable: false)
     {
         _frames = frames;
         Content = _canvas;
@@ -71,7 +71,7 @@ internal sealed class MissionControlOverlay : OverlayWindow, IFrameSubscriber
         // target rect is known.
         _pendingWindows = windows;
 
-        ShowOn(screen, animateIn: true);
+        ShowOn(screen, fullScreen: true);
 
         // The animation state is reset on every show, including when the overlay is reopened while
         // a close was in progress.
@@ -92,7 +92,7 @@ internal sealed class MissionControlOverlay : OverlayWindow, IFrameSubscriber
 
         ApplyBackdrop(_pendingBackdrop,
             _canvas.Dark ? Color.FromRgb(0x1A, 0x1A, 0x1C) : Color.FromRgb(0xD8, 0xD8, 0xDC),
-            tintAlpha: 0.62);
+            opacity: 0.62);
 
         _canvas.Tiles = _tiles;
         _canvas.SizeDip = new Size(target.Width / Scale, target.Height / Scale);
