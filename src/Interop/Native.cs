@@ -18,6 +18,7 @@ internal static class Native
     public const int WM_MOUSEMOVE = 0x0200;
     public const int WM_LBUTTONDOWN = 0x0201;
     public const int WM_LBUTTONUP = 0x0202;
+    public const int WM_RBUTTONUP = 0x0205;
     public const int WM_MOUSELEAVE = 0x02A3;
     public const int WM_DPICHANGED = 0x02E0;
     public const int WM_HOTKEY = 0x0312;
@@ -36,6 +37,7 @@ internal static class Native
     public const int VK_ESCAPE = 0x1B;
     public const int VK_LWIN = 0x5B;
 
+    public const uint INPUT_MOUSE = 0;
     public const uint INPUT_KEYBOARD = 1;
     public const uint KEYEVENTF_KEYUP = 0x0002;
     public const uint MOD_NOREPEAT = 0x4000;
@@ -49,6 +51,7 @@ internal static class Native
     public const long WS_EX_LAYERED = 0x00080000;
     public const long WS_EX_NOACTIVATE = 0x08000000;
     public const uint GW_OWNER = 4;
+    public const uint LWA_ALPHA = 0x00000002;
 
     public static readonly IntPtr HWND_TOP = IntPtr.Zero;
     public static readonly IntPtr HWND_TOPMOST = new(-1);
@@ -91,6 +94,7 @@ internal static class Native
     // ---- WinEvents -----------------------------------------------------------------------
 
     public const uint EVENT_SYSTEM_FOREGROUND = 0x0003;
+    public const uint EVENT_SYSTEM_MOVESIZEEND = 0x000B;
     public const uint EVENT_SYSTEM_MINIMIZESTART = 0x0016;
     public const uint EVENT_SYSTEM_MINIMIZEEND = 0x0017;
     public const uint EVENT_OBJECT_CREATE = 0x8000;
@@ -380,6 +384,9 @@ internal static class Native
     public static extern IntPtr GetShellWindow();
 
     [DllImport("user32.dll")]
+    public static extern IntPtr GetDesktopWindow();
+
+    [DllImport("user32.dll")]
     public static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -415,6 +422,9 @@ internal static class Native
         if (IntPtr.Size == 8) SetWindowLongPtr64(hwnd, index, new IntPtr(value));
         else SetWindowLong32(hwnd, index, unchecked((int)value));
     }
+
+    [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool SetLayeredWindowAttributes(IntPtr hwnd, uint colorKey, byte alpha, uint flags);
 
     [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool PostMessageW(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam);
