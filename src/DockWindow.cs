@@ -37,6 +37,7 @@ internal sealed class DockWindow : Window, IFrameSubscriber
     private Screen _screen;
     private IntPtr _handle, _panelHandle, _monitor;
     private Native.RECT _monitorRect, _band, _slab, _reservedRect;
+    private int _reservedPx;
     private double _scale = 1;
     private AppBarRegistration? _appBar;
     private bool _enabled = true, _shown = true, _dark, _fullscreen, _hiding;
@@ -294,7 +295,7 @@ internal sealed class DockWindow : Window, IFrameSubscriber
         // Forgotten so both are redone even when the numbers look the same: WPF may have resized the
         // window behind our back, and the shell may have dropped the reservation (the tick redoes it).
         _band = default;
-        _reservedRect = default;
+        _reservedPx = 0;
         Place();
     }
 
@@ -319,9 +320,10 @@ internal sealed class DockWindow : Window, IFrameSubscriber
     {
         if (_handle == IntPtr.Zero) return;
         var slabH = (int)Math.Round(_strip.SlabHeight * _scale);
-        // A dock reserving its own space measures from the screen's edge, or it would chase the
-        // working area its reservation just shrank.
-        var bottom = (ReservesSpace ? _monitorRect.Bottom : _screen.WorkingArea.Bottom) - (int)Math.Round(_config.ScreenMargin * _scale);
+        // A dock reserving its own space stands in the strip the shell granted it, or it would chase
+        // the working area its reservation just shrank.
+        var floor = ReservesSpace && _reservedPx > 0 ? _reservedRect.Bottom : _screen.WorkingArea.Bottom;
+        var bottom = floor - (int)Math.Round(_config.ScreenMargin * _scale);
         // Fully hidden, the slab's top sits on the screen's bottom edge.
         bottom += (int)Math.Round(_hideT * (_monitorRect.Bottom - bottom + slabH));
         var band = new Native.RECT(_monitorRect.Left, bottom - (int)Math.Round(BandHeightDip * _scale), _monitorRect.Right, bottom);
@@ -340,14 +342,12 @@ internal sealed class DockWindow : Window, IFrameSubscriber
     {
         if (_appBar is null) return;
         var thickness = ReservesSpace ? (int)Math.Round((_strip.SlabHeight + _config.ScreenMargin * 2) * _scale) : 0;
-        var want = thickness == 0 ? default
-            : new Native.RECT(_monitorRect.Left, _monitorRect.Bottom - thickness, _monitorRect.Right, _monitorRect.Bottom);
-        if (Same(want, _reservedRect)) return;
-        _reservedRect = want;
+        if (thickness == _reservedPx) return;
+        _reservedPx = thickness;
         if (thickness > 0)
         {
             _appBar.Register();
-            _appBar.Reserve(_monitorRect, thickness);
+            _reservedRect = _appBar.Reserve(_monitorRect, thickness);
             return;
         }
         // Disposing gives the space back; a fresh registration stays ready for a later reserve.

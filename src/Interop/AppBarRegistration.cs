@@ -25,7 +25,8 @@ internal sealed class AppBarRegistration : IDisposable
         _registered = Native.SHAppBarMessage(Native.ABM_NEW, ref data) != IntPtr.Zero;
     }
 
-    public void Reserve(Native.RECT monitor, int thicknessPx)
+    /// <summary>Returns the strip the shell granted, which lies above any bar already on that edge.</summary>
+    public Native.RECT Reserve(Native.RECT monitor, int thicknessPx)
     {
         var data = Data();
         data.rc = _edge == Native.ABE_TOP
@@ -37,6 +38,7 @@ internal sealed class AppBarRegistration : IDisposable
         if (_edge == Native.ABE_TOP) data.rc.Bottom = data.rc.Top + thicknessPx;
         else data.rc.Top = data.rc.Bottom - thicknessPx;
         Native.SHAppBarMessage(Native.ABM_SETPOS, ref data);
+        return data.rc;
     }
 
     public void Dispose()
