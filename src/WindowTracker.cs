@@ -54,6 +54,7 @@ internal sealed class WindowTracker : IDisposable
         Hook(Native.EVENT_SYSTEM_FOREGROUND, Native.EVENT_SYSTEM_FOREGROUND);
         Hook(Native.EVENT_SYSTEM_MOVESIZEEND, Native.EVENT_SYSTEM_MOVESIZEEND);
         Hook(Native.EVENT_SYSTEM_MINIMIZESTART, Native.EVENT_SYSTEM_MINIMIZEEND);
+        // Create, destroy, show and hide are consecutive event ids, so one hook takes all four.
         Hook(Native.EVENT_OBJECT_CREATE, Native.EVENT_OBJECT_HIDE);
         Hook(Native.EVENT_OBJECT_NAMECHANGE, Native.EVENT_OBJECT_NAMECHANGE);
         Scan();

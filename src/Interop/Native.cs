@@ -24,8 +24,6 @@ internal static class Native
     public const int WM_HOTKEY = 0x0312;
     public const int MA_NOACTIVATE = 3;
     public const int SC_MINIMIZE = 0xF020;
-    public const int SC_MAXIMIZE = 0xF030;
-    public const int SC_RESTORE = 0xF120;
 
     // ---- Keys ----------------------------------------------------------------------------
 
@@ -53,7 +51,6 @@ internal static class Native
     public const uint GW_OWNER = 4;
     public const uint LWA_ALPHA = 0x00000002;
 
-    public static readonly IntPtr HWND_TOP = IntPtr.Zero;
     public static readonly IntPtr HWND_TOPMOST = new(-1);
     public static readonly IntPtr HWND_BROADCAST = new(0xFFFF);
 
@@ -63,7 +60,6 @@ internal static class Native
     public const uint SWP_NOACTIVATE = 0x0010;
     public const uint SWP_SHOWWINDOW = 0x0040;
     public const uint SWP_HIDEWINDOW = 0x0080;
-    public const uint SWP_NOOWNERZORDER = 0x0200;
 
     public const int SW_HIDE = 0;
     public const int SW_MAXIMIZE = 3;
@@ -76,7 +72,6 @@ internal static class Native
 
     // ---- Monitors ------------------------------------------------------------------------
 
-    public const uint MONITOR_DEFAULTTONULL = 0;
     public const uint MONITOR_DEFAULTTONEAREST = 2;
     public const int MDT_EFFECTIVE_DPI = 0;
 
@@ -86,9 +81,7 @@ internal static class Native
     public const uint ABM_REMOVE = 1;
     public const uint ABM_QUERYPOS = 2;
     public const uint ABM_SETPOS = 3;
-    public const uint ABE_LEFT = 0;
     public const uint ABE_TOP = 1;
-    public const uint ABE_RIGHT = 2;
     public const uint ABE_BOTTOM = 3;
 
     // ---- WinEvents -----------------------------------------------------------------------
@@ -98,10 +91,7 @@ internal static class Native
     public const uint EVENT_SYSTEM_MINIMIZESTART = 0x0016;
     public const uint EVENT_SYSTEM_MINIMIZEEND = 0x0017;
     public const uint EVENT_OBJECT_CREATE = 0x8000;
-    public const uint EVENT_OBJECT_DESTROY = 0x8001;
-    public const uint EVENT_OBJECT_SHOW = 0x8002;
     public const uint EVENT_OBJECT_HIDE = 0x8003;
-    public const uint EVENT_OBJECT_LOCATIONCHANGE = 0x800B;
     public const uint EVENT_OBJECT_NAMECHANGE = 0x800C;
     public const uint WINEVENT_OUTOFCONTEXT = 0x0000;
     public const uint WINEVENT_SKIPOWNPROCESS = 0x0002;
@@ -127,7 +117,6 @@ internal static class Native
     public const int DWMWCP_ROUNDSMALL = 3;
 
     public const uint DWM_TNP_RECTDESTINATION = 0x00000001;
-    public const uint DWM_TNP_RECTSOURCE = 0x00000002;
     public const uint DWM_TNP_OPACITY = 0x00000004;
     public const uint DWM_TNP_VISIBLE = 0x00000008;
     public const uint DWM_TNP_SOURCECLIENTAREAONLY = 0x00000010;
@@ -143,7 +132,6 @@ internal static class Native
     [Flags]
     public enum SIIGBF
     {
-        RESIZETOFIT = 0x00,
         BIGGERSIZEOK = 0x01,
         ICONONLY = 0x04,
     }
@@ -391,9 +379,6 @@ internal static class Native
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     public static extern int GetWindowTextW(IntPtr hwnd, StringBuilder text, int maxCount);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    public static extern int GetWindowTextLengthW(IntPtr hwnd);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     public static extern int GetClassNameW(IntPtr hwnd, StringBuilder className, int maxCount);
