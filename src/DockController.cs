@@ -388,7 +388,7 @@ internal sealed class DockController : IFrameSubscriber, IDisposable
     /// True for DWM-cloaked windows, such as those on other virtual desktops and hidden UWP
     /// shells.
     /// </summary>
-    private static bool IsCloaked(nint hwnd)
+    internal static bool IsCloaked(nint hwnd)
     {
         // The call succeeds with 0 (S_OK). If the attribute cannot be read, the window is treated
         // as not cloaked and stays in the list.
@@ -590,6 +590,10 @@ internal sealed class DockController : IFrameSubscriber, IDisposable
     {
         if (_shuttingDown) return;
         _shuttingDown = true;
+        // Closed first, while the hosts are up: closing commits a shortcut typed in it, which
+        // applies the config in place rather than rebuilding torn-down hosts.
+        _settings?.Close();
+        _settings = null;
 
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         _frames.Remove(this);
@@ -598,7 +602,5 @@ internal sealed class DockController : IFrameSubscriber, IDisposable
         _tracker.Dispose();
         _apps.Dispose();
         _animator.Dispose();
-        _settings?.Close();
-        _settings = null;
     }
 }

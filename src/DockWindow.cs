@@ -257,7 +257,8 @@ internal sealed class DockWindow : Window, IFrameSubscriber
             _strip.ComputeLayout();
             _strip.UpdateHover(null);
         }
-        _animator.PrepareWindows(items);
+        // Windows' own minimize animation gives way to the genie only while the genie is on.
+        if (_config.MinimizeAnimation) _animator.PrepareWindows(items);
 
         // A panel whose windows came or went closes; still rested on, it opens afresh on the next tick.
         if (_previewItem is not null && !_previewItem.Windows.SequenceEqual(_previewWindows)) ClosePreview();
@@ -464,8 +465,8 @@ internal sealed class DockWindow : Window, IFrameSubscriber
     private void UpdateHiding(double now, Native.POINT pt, bool nearDock)
     {
         if (_config.HideMode != DockHideMode.Always || SuppressHiding || nearDock || _panel.IsOpen || _pressItem is not null
-            // Hidden, it comes back when the cursor rests on this screen's bottom edge (the slow tick is the dwell).
-            || _hiding && pt.Y >= _monitorRect.Bottom - 1 && pt.X >= _monitorRect.Left && pt.X < _monitorRect.Right)
+            // The cursor resting on this screen's bottom edge brings it back (the slow tick is the dwell) and keeps it up.
+            || pt.Y >= _monitorRect.Bottom - 1 && pt.X >= _monitorRect.Left && pt.X < _monitorRect.Right)
         {
             _hiding = false;
             _leftAt = now;

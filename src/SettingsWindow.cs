@@ -61,6 +61,8 @@ internal sealed class SettingsWindow : Window
                     Slide("Magnified size", 32, 256, 0, () => _config.MaxIconSize, v => _config.MaxIconSize = v),
                     Slide("Magnification range", 0.5, 4, 1, () => _config.MagnificationRange, v => _config.MagnificationRange = v),
                     Slide("Spacing", 0, 30, 0, () => _config.Spacing, v => _config.Spacing = v),
+                    Slide("Padding", 0, 40, 0, () => _config.Padding, v => _config.Padding = v),
+                    Slide("Distance from the screen edge", 0, 60, 0, () => _config.ScreenMargin, v => _config.ScreenMargin = v),
                     Check("Show labels", () => _config.ShowLabels, v => _config.ShowLabels = v),
                     Check("Show indicators for open apps", () => _config.ShowRunningIndicators, v => _config.ShowRunningIndicators = v),
                     Check("Show running apps that are not in the Dock", () => _config.ShowRunningApps, v => _config.ShowRunningApps = v),
@@ -167,6 +169,9 @@ internal sealed class SettingsWindow : Window
                 () => _config.DisplayMode, v =>
                 {
                     _config.DisplayMode = v;
+                    // No specific monitor: ConfigService.Migrate reads All displays with a chosen
+                    // monitor as a config from before DisplayMode and makes it Specific.
+                    if (v == DockDisplayMode.AllDisplays) _config.MonitorIndex = -1;
                     screenBox.IsEnabled = v == DockDisplayMode.Specific;
                 }),
             Row("Display", screenBox),
@@ -249,6 +254,8 @@ internal sealed class SettingsWindow : Window
         }
         box.LostFocus += (_, _) => Commit();
         box.KeyDown += (_, e) => { if (e.Key == Key.Enter) Commit(); };
+        // WPF raises no LostFocus when the window closes, so a shortcut typed last is committed then.
+        Closing += (_, _) => Commit();
         return Row(label, box, state);
     }
 

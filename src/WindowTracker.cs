@@ -57,6 +57,8 @@ internal sealed class WindowTracker : IDisposable
         // Create, destroy, show and hide are consecutive event ids, so one hook takes all four.
         Hook(Native.EVENT_OBJECT_CREATE, Native.EVENT_OBJECT_HIDE);
         Hook(Native.EVENT_OBJECT_NAMECHANGE, Native.EVENT_OBJECT_NAMECHANGE);
+        // A desktop switch or a Store app suspending or coming back cloaks or uncloaks its windows.
+        Hook(Native.EVENT_OBJECT_CLOAKED, Native.EVENT_OBJECT_UNCLOAKED);
         Scan();
     }
 
@@ -122,14 +124,15 @@ internal sealed class WindowTracker : IDisposable
         if (changed) Changed?.Invoke();
     }
 
-    /// <summary>Visible, unowned, not a tool window, not ours, and titled or forced onto the taskbar.</summary>
+    /// <summary>Visible, not cloaked, unowned, not a tool window, not ours, and titled or forced onto the taskbar.</summary>
     private bool Qualifies(IntPtr hwnd, out uint pid, out string title)
     {
         pid = 0;
         title = "";
-        // The shell's desktop window is visible, unowned and titled "Program Manager".
+        // The shell's desktop window is visible, unowned and titled "Program Manager"; the shell's
+        // hidden windows (the text-input host, suspended Store apps' frames) are visible but cloaked.
         if (!Native.IsWindowVisible(hwnd) || Native.GetWindow(hwnd, Native.GW_OWNER) != IntPtr.Zero ||
-            hwnd == Native.GetShellWindow()) return false;
+            hwnd == Native.GetShellWindow() || DockController.IsCloaked(hwnd)) return false;
         long exStyle = Native.GetWindowLongPtr(hwnd, Native.GWL_EXSTYLE);
         if ((exStyle & Native.WS_EX_TOOLWINDOW) != 0) return false;
         Native.GetWindowThreadProcessId(hwnd, out pid);

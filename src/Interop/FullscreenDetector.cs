@@ -5,8 +5,16 @@ namespace ValvoTo.Interop;
 /// <summary>Tells whether a full-screen app (a game, a video, a presentation) owns a monitor.</summary>
 internal static class FullscreenDetector
 {
-    /// <summary>The desktop and taskbar cover the monitor too, but are not full-screen apps.</summary>
-    private static readonly string[] ShellClasses = ["Progman", "WorkerW", "Shell_TrayWnd"];
+    /// <summary>The desktop and taskbars cover the monitor too, but are not full-screen apps.</summary>
+    private static readonly string[] ShellClasses = ["Progman", "WorkerW", "Shell_TrayWnd", "Shell_SecondaryTrayWnd"];
+
+    /// <summary>The desktop or a taskbar: the shell's own windows, not an app's.</summary>
+    internal static bool IsShellWindow(IntPtr hwnd)
+    {
+        var cls = new StringBuilder(64);
+        Native.GetClassNameW(hwnd, cls, cls.Capacity);
+        return ShellClasses.Contains(cls.ToString());
+    }
 
     public static bool IsFullscreenOn(in Native.RECT monitor, params IntPtr[] ignore)
     {
@@ -15,9 +23,8 @@ internal static class FullscreenDetector
             || fg == Native.GetShellWindow() || fg == Native.GetDesktopWindow()) return false;
         Native.GetWindowThreadProcessId(fg, out uint pid);
         if (pid == (uint)Environment.ProcessId) return false;
-        var cls = new StringBuilder(64);
-        Native.GetClassNameW(fg, cls, cls.Capacity);
-        if (ShellClasses.Contains(cls.ToString())) return false;
+        // A maximized window overhangs its monitor by its frame, yet is no full-screen app.
+        if (IsShellWindow(fg) || Native.IsZoomed(fg)) return false;
         return Native.GetWindowRect(fg, out var r)
                && r.Left <= monitor.Left && r.Top <= monitor.Top && r.Right >= monitor.Right && r.Bottom >= monitor.Bottom;
     }

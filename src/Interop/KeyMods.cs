@@ -8,8 +8,8 @@ namespace ValvoTo.Interop;
 internal enum KeyMods
 {
     None  = 0x0000,
-    Alt   = 0x0004,
-    Ctrl  = 0x0001,
-    Shift = 0x0002,
+    Alt   = 0x0001,
+    Ctrl  = 0x0002,
+    Shift = 0x0004,
     Win   = 0x0008,
 }

@@ -86,8 +86,7 @@ internal sealed class ControlCenterPopup
         new WindowInteropHelper(_window).EnsureHandle();
 
         _darkMode.On = WindowEffects.IsSystemInDarkMode();
-        RefreshRadio(_wifi, RadioKind.WiFi);
-        RefreshRadio(_bluetooth, RadioKind.Bluetooth);
+        RefreshRadios((_wifi, RadioKind.WiFi), (_bluetooth, RadioKind.Bluetooth));
         var brightness = ReadBrightness();
         _displayRow.Visibility = brightness is null ? Visibility.Collapsed : Visibility.Visible;
         _brightness.Value = (brightness ?? 0) / 100.0;
@@ -205,17 +204,24 @@ internal sealed class ControlCenterPopup
 
     private static Brush Frozen(Color c) { var b = new SolidColorBrush(c); b.Freeze(); return b; }
 
-    /// <summary>async void as an event handler is; its failures are logged here.</summary>
-    private static async void RefreshRadio(Tile tile, RadioKind kind)
+    /// <summary>
+    /// One after the other: RadioControl asks for radio access once per run, and a call made while
+    /// that request is pending gets no radio. async void as an event handler is; its failures are
+    /// logged here.
+    /// </summary>
+    private static async void RefreshRadios(params (Tile Tile, RadioKind Kind)[] radios)
     {
-        try
+        foreach (var (tile, kind) in radios)
         {
-            tile.On = await RadioControl.IsOnAsync(kind);
-            tile.InvalidateVisual();
-        }
-        catch (Exception ex)
-        {
-            ConfigService.Log($"Radio {kind} reading failed: {ex.Message}");
+            try
+            {
+                tile.On = await RadioControl.IsOnAsync(kind);
+                tile.InvalidateVisual();
+            }
+            catch (Exception ex)
+            {
+                ConfigService.Log($"Radio {kind} reading failed: {ex.Message}");
+            }
         }
     }
 
@@ -224,7 +230,7 @@ internal sealed class ControlCenterPopup
         if (tile.On is not bool on) return;
         // SetAsync logs its own failures; reading back shows the state the radio really has.
         await RadioControl.SetAsync(kind, !on);
-        RefreshRadio(tile, kind);
+        RefreshRadios((tile, kind));
     }
 
     private void ToggleDarkMode()

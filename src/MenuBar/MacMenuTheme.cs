@@ -43,13 +43,14 @@ internal static class MacMenuTheme
             Style = app?.TryFindResource("MacMenuStyle") as Style,
             HasDropShadow = SystemParameters.DropShadow,
         };
-        // Item and separator styles go into the menu's own resources as implicit styles, so every
-        // item added later picks them up. A missing style leaves the defaults.
+        // Item and separator styles go into the menu's own resources, so every item added later
+        // picks them up: the item's as its implicit style, the separator's under the key a menu
+        // gives its separators in place of an implicit style. A missing style leaves the defaults.
         var pool = new ResourceDictionary();
         if (app?.TryFindResource("MacMenuItemStyle") is Style itemStyle)
             pool[typeof(MenuItem)] = itemStyle;
         if (app?.TryFindResource("MacMenuSeparatorStyle") is Style sepStyle)
-            pool[typeof(Separator)] = sepStyle;
+            pool[MenuItem.SeparatorStyleKey] = sepStyle;
         menu.Resources = pool;
         return menu;
     }

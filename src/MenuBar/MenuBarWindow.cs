@@ -619,7 +619,7 @@ public sealed class MenuBarWindow : Window, IFrameSubscriber
         // strip's, anchored just below the bar.
         var item = _strip.Items[idx];
         menu.PlacementTarget = _strip;
-        menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
+        menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Relative;
         menu.HorizontalOffset = item.Left - 8;
         menu.VerticalOffset = BarHeightDip - 8;
         menu.Closed += (_, _) =>

@@ -140,7 +140,8 @@ internal sealed class MenuBuilder
 
     /// <summary>
     /// The process's visible top-level windows that have no owner: minimizing or closing an owner
-    /// takes its owned dialogs and palettes with it.
+    /// takes its owned dialogs and palettes with it. Explorer's desktop and taskbars are left out:
+    /// closing the desktop asks to shut Windows down.
     /// </summary>
     private static List<nint> WindowsOf(int processId)
     {
@@ -149,7 +150,7 @@ internal sealed class MenuBuilder
         {
             Native.GetWindowThreadProcessId(hwnd, out var pid);
             if ((int)pid == processId && Native.IsWindowVisible(hwnd)
-                && Native.GetWindow(hwnd, Native.GW_OWNER) == 0)
+                && Native.GetWindow(hwnd, Native.GW_OWNER) == 0 && !FullscreenDetector.IsShellWindow(hwnd))
                 found.Add(hwnd);
             return true;
         }, 0);

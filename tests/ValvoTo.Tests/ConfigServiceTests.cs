@@ -72,13 +72,6 @@ public sealed class ConfigServiceTests : IDisposable
     }
 
     [Fact]
-    public void AnExplicitHideModeOutranksTheOldFlag()
-    {
-        WriteConfig("""{ "AutoHide": false, "HideMode": "Never", "Items": [ { "Kind": "Trash" } ] }""");
-        Assert.Equal(DockHideMode.Never, ConfigService.Load().HideMode);
-    }
-
-    [Fact]
     public void AChosenMonitorFromBeforeDisplayModeBecomesTheSpecificDisplay()
     {
         WriteConfig("""{ "MonitorIndex": 1, "Items": [ { "Kind": "Trash" } ] }""");

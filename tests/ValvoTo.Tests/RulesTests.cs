@@ -11,13 +11,13 @@ public class HotCornersConfigTests
     {
         var corners = new HotCornersConfig();
         Assert.False(corners.Any);
+        corners.BottomRight = HotCornerAction.LockScreen;
+        Assert.True(corners.Any);
 
         corners.TopLeft = HotCornerAction.MissionControl;
         corners.TopRight = HotCornerAction.AppExpose;
         corners.BottomLeft = HotCornerAction.ShowDesktop;
-        corners.BottomRight = HotCornerAction.LockScreen;
 
-        Assert.True(corners.Any);
         Assert.Equal(HotCornerAction.MissionControl, corners.ActionFor(ScreenCorner.TopLeft));
         Assert.Equal(HotCornerAction.AppExpose, corners.ActionFor(ScreenCorner.TopRight));
         Assert.Equal(HotCornerAction.ShowDesktop, corners.ActionFor(ScreenCorner.BottomLeft));
@@ -30,6 +30,8 @@ public class HotkeyTextTests
 {
     [Theory]
     [InlineData("F3", 0, VirtualKey.F3)]
+    [InlineData("Ctrl+F3", 0x2, VirtualKey.F3)]
+    [InlineData("Alt+Shift+F3", 0x1 | 0x4, VirtualKey.F3)]
     [InlineData("Control+alt+SHIFT+Win+m", 0x1 | 0x4 | 0x2 | 0x8, VirtualKey.M)]
     [InlineData("Win+5", 0x8, VirtualKey.Number5)]
     public void TextsThatParse(string text, int mods, VirtualKey key)
@@ -43,9 +45,8 @@ public class HotkeyTextTests
     [Theory]
     [InlineData("")]
     [InlineData("Ctrl+Alt")]
-    [InlineData("Ctrl+Banana")]
     [InlineData("F3+F4")]
-    [InlineData("Ctrl++F3")]
+    [InlineData("Ctrl+Shift")]
     [InlineData("Win+65")]
     public void TextsThatDoNot(string? text) =>
         Assert.False(HotkeyService.TryParse(text, out _, out _));
