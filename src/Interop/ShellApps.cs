@@ -41,6 +41,8 @@ internal static class ShellApps
             if (_stale && !_building)
             {
                 _building = true;
+                // Cleared as the scan starts, so an Invalidate during it marks the list stale again.
+                _stale = false;
                 StartBuild();
             }
             // While the scan runs, this returns the previous list, which is empty on the first
@@ -66,10 +68,9 @@ internal static class ShellApps
             lock (Gate)
             {
                 _building = false;
-                // On failure _stale stays true, so the next Get starts another scan.
-                if (result is null) return;     // keep the old list, stay stale, retry later
+                // On failure _stale is set again, so the next Get starts another scan.
+                if (result is null) { _stale = true; return; }     // keep the old list, stay stale, retry later
                 _apps = result;
-                _stale = false;
             }
             // This is raised outside the lock, so handlers can call Get without deadlocking.
             Updated?.Invoke();

@@ -280,10 +280,10 @@ public sealed class MenuBarWindow : Window, IFrameSubscriber
             }
             return;
         }
-        // If the same span is already reserved, the call is skipped, which avoids re-sending the
+        // If the same strip is already reserved, the call is skipped, which avoids re-sending the
         // reservation on every Reposition.
         if (_reservedRect.Left == _monitorRect.Left && _reservedRect.Right == _monitorRect.Right
-            && _reservedRect.Height == _barRect.Height)
+            && _reservedRect.Top == _monitorRect.Top && _reservedRect.Height == _barRect.Height)
             return;
         // Registration comes first, then the top strip of this monitor is reserved at the bar's
         // pixel height.

@@ -24,6 +24,7 @@ internal sealed class HotCorners
 
     ScreenCorner? _armedCorner;
     string? _armedDevice;
+    Rectangle _armedBounds;
     double _armedSince;
     bool _fired;
 
@@ -43,9 +44,9 @@ internal sealed class HotCorners
 
         if (corner == null)
         {
-            // Re-arming needs the pointer more than 40 pixels from the fired corner on either
-            // axis, well past the 6-pixel sensor, so jitter at the edge can't refire.
-            if (_fired && _armedCorner != null && FarFrom(cursor, b, _armedCorner.Value, RearmPx))
+            // Re-arming needs the pointer more than 40 pixels from the fired corner, on the monitor it
+            // fired on, on either axis, well past the 6-pixel sensor, so jitter at the edge can't refire.
+            if (_fired && _armedCorner != null && FarFrom(cursor, _armedBounds, _armedCorner.Value, RearmPx))
             {
                 _fired = false;
                 _armedCorner = null;
@@ -59,7 +60,7 @@ internal sealed class HotCorners
 
         // The pointer is in a corner. Start counting, unless it was already counting this one.
         if (_armedCorner != corner || _armedDevice != screen.DeviceName)
-        { _armedCorner = corner; _armedDevice = screen.DeviceName; _armedSince = now; _fired = false; return; }
+        { _armedCorner = corner; _armedDevice = screen.DeviceName; _armedBounds = b; _armedSince = now; _fired = false; return; }
 
         if (_fired) return;
         // The cursor must stay 0.18 seconds in one corner before its action fires.
