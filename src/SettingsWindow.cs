@@ -170,8 +170,10 @@ internal sealed class SettingsWindow : Window
                 {
                     _config.DisplayMode = v;
                     // No specific monitor: ConfigService.Migrate reads All displays with a chosen
-                    // monitor as a config from before DisplayMode and makes it Specific.
+                    // monitor as a config from before DisplayMode and makes it Specific. One display
+                    // takes the display the box shows, which may be left from before All displays.
                     if (v == DockDisplayMode.AllDisplays) _config.MonitorIndex = -1;
+                    else if (v == DockDisplayMode.Specific) _config.MonitorIndex = screenBox.SelectedIndex;
                     screenBox.IsEnabled = v == DockDisplayMode.Specific;
                 }),
             Row("Display", screenBox),
