@@ -12,8 +12,9 @@ internal sealed class HotkeyService : IDisposable
     /// <summary>Modifier keys are part of a chord, never its key.</summary>
     private static readonly HashSet<VirtualKey> ModifierKeys =
     [
-        VK.None, VK.Control, VK.Shift, VK.Menu, VK.LeftWindows, VK.RightWindows,
-        VK.LeftControl, VK.RightControl, VK.LeftShift, VK.RightShift, VK.LeftMenu, VK.RightMenu,
+        VirtualKey.None, VirtualKey.Control, VirtualKey.Shift, VirtualKey.Menu,
+        VirtualKey.LeftWindows, VirtualKey.RightWindows, VirtualKey.LeftControl, VirtualKey.RightControl,
+        VirtualKey.LeftShift, VirtualKey.RightShift, VirtualKey.LeftMenu, VirtualKey.RightMenu,
     ];
 
     /// <summary>One per id; Number is the RegisterHotKey id, Action set only while registered.</summary>

@@ -503,11 +503,11 @@ public sealed class MenuBarWindow : Window, IFrameSubscriber
                 ToggleControlCenter(idx);
                 break;
             case BarItemKind.Spotlight:
-                InputSender.Send(KeyMods.Win, VK.S);
+                InputSender.Send(KeyMods.Win, VirtualKey.S);
                 break;
             case BarItemKind.Clock:
                 // No native Notification Center; Win+N opens the calendar flyout.
-                InputSender.Send(KeyMods.Win, VK.N);
+                InputSender.Send(KeyMods.Win, VirtualKey.N);
                 break;
             case BarItemKind.Wifi:
                 OpenStatusMenu(idx, WifiMenu());

@@ -13,7 +13,7 @@ namespace ValvoTo.MenuBar;
 internal sealed class MenuBuilder
 {
     /// <summary>VK_OEM_PLUS and VK_OEM_MINUS, the main-keyboard keys that Ctrl+Plus/Minus zoom with.</summary>
-    private const VK OemPlus = (VK)0xBB, OemMinus = (VK)0xBD;
+    private const VirtualKey OemPlus = (VirtualKey)0xBB, OemMinus = (VirtualKey)0xBD;
 
     /// <summary>In the order macOS writes them: ⌃⌥⇧⌘.</summary>
     private static readonly (KeyMods Mod, string Glyph, string Name)[] ModNames =
@@ -62,29 +62,29 @@ internal sealed class MenuBuilder
                 foreach (var hwnd in WindowsOf(app.ProcessId)) Native.PostMessageW(hwnd, Native.WM_CLOSE, 0, 0);
             })),
         "file" => Menu(
-            Shortcut("New", window, KeyMods.Ctrl, VK.N),
-            Shortcut("Open…", window, KeyMods.Ctrl, VK.O),
+            Shortcut("New", window, KeyMods.Ctrl, VirtualKey.N),
+            Shortcut("Open…", window, KeyMods.Ctrl, VirtualKey.O),
             null,
-            Shortcut("Save", window, KeyMods.Ctrl, VK.S),
-            Shortcut("Print…", window, KeyMods.Ctrl, VK.P),
+            Shortcut("Save", window, KeyMods.Ctrl, VirtualKey.S),
+            Shortcut("Print…", window, KeyMods.Ctrl, VirtualKey.P),
             null,
-            Shortcut("Close Window", window, KeyMods.Ctrl, VK.W)),
+            Shortcut("Close Window", window, KeyMods.Ctrl, VirtualKey.W)),
         "edit" => Menu(
-            Shortcut("Undo", window, KeyMods.Ctrl, VK.Z),
-            Shortcut("Redo", window, KeyMods.Ctrl, VK.Y),
+            Shortcut("Undo", window, KeyMods.Ctrl, VirtualKey.Z),
+            Shortcut("Redo", window, KeyMods.Ctrl, VirtualKey.Y),
             null,
-            Shortcut("Cut", window, KeyMods.Ctrl, VK.X),
-            Shortcut("Copy", window, KeyMods.Ctrl, VK.C),
-            Shortcut("Paste", window, KeyMods.Ctrl, VK.V),
-            Shortcut("Select All", window, KeyMods.Ctrl, VK.A),
+            Shortcut("Cut", window, KeyMods.Ctrl, VirtualKey.X),
+            Shortcut("Copy", window, KeyMods.Ctrl, VirtualKey.C),
+            Shortcut("Paste", window, KeyMods.Ctrl, VirtualKey.V),
+            Shortcut("Select All", window, KeyMods.Ctrl, VirtualKey.A),
             null,
-            Shortcut("Find", window, KeyMods.Ctrl, VK.F)),
+            Shortcut("Find", window, KeyMods.Ctrl, VirtualKey.F)),
         "view" => Menu(
-            Shortcut("Enter Full Screen", window, KeyMods.None, VK.F11),
+            Shortcut("Enter Full Screen", window, KeyMods.None, VirtualKey.F11),
             null,
             Shortcut("Zoom In", window, KeyMods.Ctrl, OemPlus),
             Shortcut("Zoom Out", window, KeyMods.Ctrl, OemMinus),
-            Shortcut("Actual Size", window, KeyMods.Ctrl, VK.Number0)),
+            Shortcut("Actual Size", window, KeyMods.Ctrl, VirtualKey.Number0)),
         "window" => Menu(
             MacMenuTheme.Item("Minimize", () => Native.ShowWindow(window, Native.SW_MINIMIZE)),
             MacMenuTheme.Item("Zoom", () => Native.ShowWindow(window,
@@ -98,7 +98,7 @@ internal sealed class MenuBuilder
                 for (int i = windows.Count - 1; i >= 0; i--) WindowTracker.Activate(windows[i]);
                 WindowTracker.Activate(window);
             })),
-        "help" => Menu(Shortcut("Help", window, KeyMods.None, VK.F1)),
+        "help" => Menu(Shortcut("Help", window, KeyMods.None, VirtualKey.F1)),
         _ => null,
     };
 
@@ -114,7 +114,7 @@ internal sealed class MenuBuilder
     /// Keys go to whatever has the focus, so the window the menu was opened for is brought
     /// forward first, in case the focus moved while the menu was open.
     /// </summary>
-    private MenuItem Shortcut(string header, nint window, KeyMods mods, VK key) =>
+    private MenuItem Shortcut(string header, nint window, KeyMods mods, VirtualKey key) =>
         MacMenuTheme.Item(header, () =>
         {
             WindowTracker.Activate(window);
@@ -122,7 +122,7 @@ internal sealed class MenuBuilder
         }, Gesture(mods, key));
 
     /// <summary>"⌃C" with MacKeyGlyphs on, "Ctrl+C" with it off.</summary>
-    private string Gesture(KeyMods mods, VK key)
+    private string Gesture(KeyMods mods, VirtualKey key)
     {
         bool glyphs = _config.MenuBar.MacKeyGlyphs;
         var held = ModNames.Where(m => mods.HasFlag(m.Mod)).ToList();
@@ -130,7 +130,7 @@ internal sealed class MenuBuilder
         {
             OemPlus => glyphs ? "+" : "Plus",
             OemMinus => glyphs ? "−" : "Minus",
-            VK.Number0 => "0",
+            VirtualKey.Number0 => "0",
             _ => key.ToString(),
         };
         return glyphs
