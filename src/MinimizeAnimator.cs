@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using ValvoTo.Interop;
-using NativeMethods = ValvoTo.Interop.Native;
 
 namespace ValvoTo;
 
@@ -58,8 +57,8 @@ public sealed class MinimizeAnimator : IDisposable
             WindowEffects.MakeToolWindow(_hostHandle, true, true);
             WindowEffects.DisableTransitions(_hostHandle);
             // Margins of -1 extend the DWM frame over the whole client area ("sheet of glass").
-            var glass = new NativeMethods.MARGINS { cxLeftWidth = -1, cxRightWidth = -1, cyTopHeight = -1, cyBottomHeight = -1 };
-            NativeMethods.DwmExtendFrameIntoClientArea(_hostHandle, ref glass);
+            var glass = new Native.MARGINS { cxLeftWidth = -1, cxRightWidth = -1, cyTopHeight = -1, cyBottomHeight = -1 };
+            Native.DwmExtendFrameIntoClientArea(_hostHandle, ref glass);
         };
         // Show then Hide forces the hwnd to be created without leaving the host visible; Play
         // needs _hostHandle before its first call.
@@ -75,12 +74,12 @@ public sealed class MinimizeAnimator : IDisposable
                 if (_prepared.Add(h))
                 {
                     // The attribute value is a 4-byte BOOL, hence the size argument of 4.
-                    int on = 1; NativeMethods.DwmSetWindowAttribute(h, DWMWA_TRANSITIONS_FORCEDISABLED, ref on, 4);
+                    int on = 1; Native.DwmSetWindowAttribute(h, DWMWA_TRANSITIONS_FORCEDISABLED, ref on, 4);
                 }
 
         // Handles are only ever added, so once the set passes 256 entries, handles of windows that
         // no longer exist are pruned.
-        if (_prepared.Count > 256) _prepared.RemoveWhere(h => !NativeMethods.IsWindow(h));
+        if (_prepared.Count > 256) _prepared.RemoveWhere(h => !Native.IsWindow(h));
     }
 
     /// Flies a thumbnail of <paramref name="sourceWindow"/> (currently at <paramref name="sourceRect"/>) into
@@ -90,21 +89,21 @@ public sealed class MinimizeAnimator : IDisposable
         // A new flight cancels any running one, releasing its thumbnail before a new one is
         // registered.
         if (_running) Stop();
-        if (!NativeMethods.IsWindow(sourceWindow)) return;
+        if (!Native.IsWindow(sourceWindow)) return;
         // A degenerate source rect gives nothing to shrink, so no thumbnail is registered.
         if (sourceRect.Width < 1 || sourceRect.Height < 1) return;
         _from = sourceRect; _to = targetIconRect;
 
         // A non-zero HRESULT or null thumbnail aborts before the timer starts, so the host stays
         // hidden.
-        if (NativeMethods.DwmRegisterThumbnail(_hostHandle, sourceWindow, out _thumb) != 0 || _thumb == IntPtr.Zero) return;
+        if (Native.DwmRegisterThumbnail(_hostHandle, sourceWindow, out _thumb) != 0 || _thumb == IntPtr.Zero) return;
 
         // Bound the host to the start/end union so the flight never resizes it.
         var bounds = Rect.Union(_from, _to);
         // A 4px margin on each side keeps rounded destination rects from being clipped at the
         // host's edge.
         bounds.Inflate(4, 4);
-        NativeMethods.SetWindowPos(_hostHandle, NativeMethods.HWND_TOPMOST, (int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height, NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_SHOWWINDOW);
+        Native.SetWindowPos(_hostHandle, Native.HWND_TOPMOST, (int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height, Native.SWP_NOACTIVATE | Native.SWP_SHOWWINDOW);
 
         _clock = Stopwatch.StartNew();
         _running = true;
@@ -127,16 +126,16 @@ public sealed class MinimizeAnimator : IDisposable
 
         // The thumbnail destination is in host-client coordinates, so the screen-space lerp is
         // offset by the host's current top-left.
-        NativeMethods.GetWindowRect(_hostHandle, out var hr);
-        var props = new NativeMethods.DWM_THUMBNAIL_PROPERTIES
+        Native.GetWindowRect(_hostHandle, out var hr);
+        var props = new Native.DWM_THUMBNAIL_PROPERTIES
         {
-            dwFlags = NativeMethods.DWM_TNP_RECTDESTINATION | NativeMethods.DWM_TNP_OPACITY | NativeMethods.DWM_TNP_VISIBLE | NativeMethods.DWM_TNP_SOURCECLIENTAREAONLY,
-            rcDestination = new NativeMethods.RECT((int)Math.Round(x - hr.Left), (int)Math.Round(y - hr.Top), (int)Math.Round(x - hr.Left + w), (int)Math.Round(y - hr.Top + h)),
+            dwFlags = Native.DWM_TNP_RECTDESTINATION | Native.DWM_TNP_OPACITY | Native.DWM_TNP_VISIBLE | Native.DWM_TNP_SOURCECLIENTAREAONLY,
+            rcDestination = new Native.RECT((int)Math.Round(x - hr.Left), (int)Math.Round(y - hr.Top), (int)Math.Round(x - hr.Left + w), (int)Math.Round(y - hr.Top + h)),
             opacity = (byte)Math.Clamp(255 * (1 - k * 0.55), 0, 255),
             fVisible = true,
             fSourceClientAreaOnly = false,
         };
-        NativeMethods.DwmUpdateThumbnailProperties(_thumb, ref props);
+        Native.DwmUpdateThumbnailProperties(_thumb, ref props);
     }
 
     private void Stop()
@@ -144,9 +143,9 @@ public sealed class MinimizeAnimator : IDisposable
         _running = false;
         _timer?.Stop();
         _clock = null;
-        if (_thumb != IntPtr.Zero) { NativeMethods.DwmUnregisterThumbnail(_thumb); _thumb = IntPtr.Zero; }
+        if (_thumb != IntPtr.Zero) { Native.DwmUnregisterThumbnail(_thumb); _thumb = IntPtr.Zero; }
         // Hides the host without moving or resizing it; Play repositions it on the next flight.
-        NativeMethods.SetWindowPos(_hostHandle, IntPtr.Zero, 0, 0, 0, 0, NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_HIDEWINDOW);
+        Native.SetWindowPos(_hostHandle, IntPtr.Zero, 0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_HIDEWINDOW);
     }
 
     private static double Lerp(double a, double b, double t) => a + (b - a) * t;
