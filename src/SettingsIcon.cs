@@ -143,10 +143,10 @@ public static class SettingsIcon
         {
             var scale = px / Canvas;
             // Skips the transform when rendering at the native 256 size.
-            var s = Math.Abs(scale - 1) > 0.0001;
-            if (s) dc.PushTransform(new ScaleTransform(scale, scale));
+            var scaled = Math.Abs(scale - 1) > 0.0001;
+            if (scaled) dc.PushTransform(new ScaleTransform(scale, scale));
             DrawTile(dc);
-            if (s) dc.Pop();
+            if (scaled) dc.Pop();
         }
         var bmp = new RenderTargetBitmap(px, px, 96, 96, PixelFormats.Pbgra32);
         bmp.Render(visual);

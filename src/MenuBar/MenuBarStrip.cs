@@ -143,8 +143,8 @@ internal sealed class MenuBarStrip : FrameworkElement
         if (m.ShowAppMenus && !string.IsNullOrEmpty(AppName))
         {
             AddTitle(BarItemKind.AppName, AppName, "app", ref x, bold: true);
-            foreach (var (kind, label) in AppMenuTitles)
-                AddTitle(BarItemKind.Menu, label, kind, ref x, bold: false);
+            foreach (var (menuId, title) in AppMenuTitles)
+                AddTitle(BarItemKind.Menu, title, menuId, ref x, bold: false);
         }
 
         // ---- right ----------------------------------------------------------
