@@ -317,7 +317,7 @@ public sealed class DockStrip : FrameworkElement
             {
                 // The dot sits at a fixed height near the element's bottom, so it stays put while
                 // the icon above it magnifies or bounces.
-                DrawRunningDot(dc, slot.CenterX, h - 7, p);
+                DrawRunningDot(dc, slot.CenterX, h - DotBottomInset, p);
             }
         }
 
@@ -330,9 +330,8 @@ public sealed class DockStrip : FrameworkElement
             {
                 SlotLayout lslot = layout.Slots[HoverIndex];
                 double ltop = iconRestBottomY - lslot.Size - li.BounceOffset;
-                // The label's bottom edge sits 12 above the icon's current top, the same gap as
-                // LabelGap.
-                DrawLabel(dc, li.DisplayLabel, lslot.CenterX, ltop - 12, p, MagnifyAmount);
+                // The label's bottom edge sits LabelGap above the icon's current top.
+                DrawLabel(dc, li.DisplayLabel, lslot.CenterX, ltop - LabelGap, p, MagnifyAmount);
             }
         }
 

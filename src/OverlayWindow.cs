@@ -141,7 +141,7 @@ internal abstract class OverlayWindow : Window, IDisposable
         var c = screen.Bounds;
         var m = Native.MonitorFromPoint(new Native.POINT((c.Left + c.Right) / 2, (c.Top + c.Bottom) / 2), Native.MONITOR_DEFAULTTONEAREST);
         // Falls back to 1.0 (96 DPI) when the monitor or DPI query fails; e.g. 144 DPI gives 1.5.
-        return m != IntPtr.Zero && Native.GetDpiForMonitor(m, 0, out var dx, out _) == 0 && dx > 0 ? dx / 96.0 : 1;
+        return m != IntPtr.Zero && Native.GetDpiForMonitor(m, Native.MDT_EFFECTIVE_DPI, out var dx, out _) == 0 && dx > 0 ? dx / 96.0 : 1;
     }
 
     /// <summary>True if the given screen point is inside this overlay's rect - for outside-click dismissal.</summary>
