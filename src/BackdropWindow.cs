@@ -60,9 +60,9 @@ public sealed class BackdropWindow : System.Windows.Window
     private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr w, IntPtr l, ref bool handled)
     {
         // MA_NOACTIVATE lets the click through without activating this window.
-        if (msg == WM_MOUSEACTIVATE) { handled = true; return (IntPtr)MA_NOACTIVATE; }
+        if (msg == WM_MOUSEACTIVATE) { handled = true; return MA_NOACTIVATE; }
         // Never return a drag target; let every hit test fall through.
-        if (msg == WM_NCHITTEST) { handled = true; return (IntPtr)HTTRANSPARENT; }
+        if (msg == WM_NCHITTEST) { handled = true; return HTTRANSPARENT; }
         return IntPtr.Zero;
     }
 

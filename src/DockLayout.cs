@@ -67,8 +67,7 @@ public static class DockLayout
             return result;
         }
 
-        // The i parameter is unused, and every call passes -1.
-        double Width(int i, double[] scale)
+        double Width(double[] scale)
         {
             var total = padding * 2 + spacing * (count - 1);
             for (var j = 0; j < count; j++) total += restWidths[j] * scale[j];
@@ -128,7 +127,7 @@ public static class DockLayout
             }
 
             // Lay the row out again with the new scales.
-            var refinedWidth = Width(-1, scale);
+            var refinedWidth = Width(scale);
             var refineCursor = -refinedWidth / 2 + padding;
             for (var i = 0; i < count; i++)
             {
@@ -138,7 +137,7 @@ public static class DockLayout
             }
         }
 
-        totalWidth = Width(-1, scale);
+        totalWidth = Width(scale);
         // Starts at rest size so the reserved height never shrinks below an unmagnified icon.
         var peak = restIconSize;
         for (var i = 0; i < count; i++)

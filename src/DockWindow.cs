@@ -139,7 +139,7 @@ internal sealed class DockWindow : Window, IFrameSubscriber
             case Native.WM_MOUSEACTIVATE:
                 // A click on the dock leaves the app in front where it is.
                 handled = true;
-                return (IntPtr)Native.MA_NOACTIVATE;
+                return Native.MA_NOACTIVATE;
             case Native.WM_MOUSEMOVE:
                 // The resting tick is slow; a cursor arriving asks for frames so magnifying starts at once.
                 _frames.RequestInterval(this, FastMs);
@@ -614,7 +614,7 @@ internal sealed class DockWindow : Window, IFrameSubscriber
         {
             if (_config.MinimizeAnimation && PlayGenie(item, hwnd)) Flown.Add(hwnd);
             // Posted, as the minimize button does: a hung app can't stall the dock.
-            Native.PostMessageW(hwnd, Native.WM_SYSCOMMAND, (IntPtr)Native.SC_MINIMIZE, IntPtr.Zero);
+            Native.PostMessageW(hwnd, Native.WM_SYSCOMMAND, Native.SC_MINIMIZE, IntPtr.Zero);
         }
     }
 

@@ -143,7 +143,7 @@ public sealed class MenuBarWindow : Window, IFrameSubscriber
                 handled = true;
                 // The bar never takes activation on click. The app in front stays foreground, so
                 // its menus and _menuForeground still refer to it.
-                return (nint)Native.MA_NOACTIVATE;
+                return Native.MA_NOACTIVATE;
             case Native.WM_MOUSEMOVE:
                 TrackLeave();
                 UpdateHoverFromCursor();

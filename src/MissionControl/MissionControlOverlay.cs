@@ -459,11 +459,10 @@ internal sealed class ExposeCanvas : System.Windows.FrameworkElement
             // and it also makes the choice a person has to make ("which Edge window is this one")
             // answerable without reading every word of every title.
             double iconBox = Math.Min(16, tile.Caption.Height);
-            double left = tile.Caption.X;
             double room = tile.Caption.Width;
             // When there is an icon, the space it takes plus a 5 DIP gap is subtracted from the
             // room left for the title.
-            if (tile.Icon is not null) { left += iconBox + 5; room -= iconBox + 5; }
+            if (tile.Icon is not null) room -= iconBox + 5;
 
             // The text is built once per tile, using the room available the first time it is
             // drawn. After that, hover only swaps its brush.
