@@ -5,9 +5,9 @@ using ValvoTo.Interop;
 namespace ValvoTo.MenuBar;
 
 /// <summary>The foreground application: the bar's title, and the window its menus act on.</summary>
-internal sealed record ActiveApp(string Name, int ProcessId, nint Window, string Path)
+internal sealed record ActiveApp(string Name, int ProcessId, nint Window)
 {
-    public static ActiveApp None { get; } = new("", 0, 0, "");
+    public static ActiveApp None { get; } = new("", 0, 0);
 }
 
 /// <summary>
@@ -47,7 +47,7 @@ internal sealed class ActiveAppWatcher : IDisposable
         if (Current.Window == hwnd && Current.ProcessId == (int)pid) return;
 
         string path = WindowTracker.ProcessPathOf(pid);
-        Current = new ActiveApp(NameOf(path), (int)pid, hwnd, path);
+        Current = new ActiveApp(NameOf(path), (int)pid, hwnd);
         Changed?.Invoke();
     }
 
